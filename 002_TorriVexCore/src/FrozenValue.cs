@@ -1,0 +1,3 @@
+namespace TorriVex.Core;
+
+public sealed record FrozenValue(uint Address, int Width, uint Value);
