@@ -75,7 +75,8 @@ internal static class Theme
         form.AutoScaleMode = AutoScaleMode.None;
         form.Load += (_, _) =>
         {
-            var factor = form.DeviceDpi / 96f;
+            using var graphics = form.CreateGraphics();
+            var factor = graphics.DpiX / 96f;
             if (factor != 1f) form.Scale(new SizeF(factor, factor));
         };
         form.BackColor = Background;

@@ -38,3 +38,5 @@ public sealed class XboxInput
         return result;
     }
 }
+
+public readonly record struct PadState(bool Connected, ushort Buttons, byte RightTrigger, short X, short Y);

@@ -14,7 +14,7 @@ public sealed class Cheat
 
 public sealed record CheatSource(string Name)
 {
-    public string Url => "https://raw.githubusercontent.com/libretro/libretro-database/master/cht/Nintendo%20-%20Game%20Boy%20Advance/" + Uri.EscapeDataString(Name);
+    public string Url => CheatCatalog.Server("https://raw.githubusercontent.com/libretro/libretro-database/master/cht/Nintendo%20-%20Game%20Boy%20Advance/" + Uri.EscapeDataString(Name));
     public override string ToString() => Path.GetFileNameWithoutExtension(Name);
 }
 
@@ -38,7 +38,7 @@ public sealed class CheatCatalog
     {
         var index = Path.Combine(cache, "index.json");
         if (File.Exists(index) && DateTime.UtcNow - File.GetLastWriteTimeUtc(index) < TimeSpan.FromDays(7)) return;
-        using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.github.com/repos/libretro/libretro-database/contents/cht/Nintendo%20-%20Game%20Boy%20Advance");
+        using var request = new HttpRequestMessage(HttpMethod.Get, Server("https://api.github.com/repos/libretro/libretro-database/contents/cht/Nintendo%20-%20Game%20Boy%20Advance"));
         request.Headers.UserAgent.ParseAdd("TorriVex/0.1");
         using var response = await http.SendAsync(request);
         response.EnsureSuccessStatusCode();
@@ -111,6 +111,8 @@ public sealed class CheatCatalog
     }
 
     public CheatSource[] Find(string query) => Sources.Where(s => Fold(s.Name).Contains(Fold(query))).Take(300).ToArray();
+    // TORRIVEX_CHEATS_SERVER, when set, takes the place of the scheme and host of the catalog's addresses.
+    internal static string Server(string url) => Environment.GetEnvironmentVariable("TORRIVEX_CHEATS_SERVER") is { Length: > 0 } server ? server.TrimEnd('/') + url.Substring(url.IndexOf('/', 8)) : url;
     private static string Fold(string text) => text.ToLowerInvariant().Replace("é", "e").Replace("á", "a");
     private sealed class GitEntry { public string name { get; set; } = ""; public string type { get; set; } = ""; }
 }
