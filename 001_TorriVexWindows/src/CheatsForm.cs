@@ -39,10 +39,10 @@ sealed class CheatsForm : Form
         root.Controls.Add(Theme.Label("TRUCOS  /  CODEBREAKER, GAMESHARK Y ACTION REPLAY", 11, Theme.Accent), 0, 0);
         root.Controls.Add(cheats, 0, 1);
         var own = Theme.Row(); description.Width = 230; code.Width = 250;
-        own.Controls.AddRange(new Control[] { description, code, Theme.Button("Añadir código", (_, _) => Act(() =>
+        own.Controls.AddRange(new Control[] { Theme.Label("Tu código:", 10, Theme.Muted), description, code, Theme.Button("Añadir código", (_, _) => Act(() =>
         {
             var normal = CheatCatalog.NormalizeCode(code.Text);
-            cheats.Items.Add(new Cheat { Description = description.Text.Trim() is { Length: > 0 } text ? text : normal, Code = normal, Enabled = true }, true);
+            cheats.SetItemChecked(cheats.Items.Add(new Cheat { Description = description.Text.Trim() is { Length: > 0 } text ? text : normal, Code = normal, Enabled = true }), true);
             code.Text = ""; description.Text = ""; message.Text = "Código añadido. Pulsa «Aplicar» para usarlo.";
         })) });
         root.Controls.Add(own, 0, 2);

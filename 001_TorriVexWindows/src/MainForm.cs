@@ -69,7 +69,7 @@ sealed class MainForm : Form
         nav.Controls.Add(Theme.Button("↔  Multijugador", (_, _) => Multiplayer()));
         nav.Controls.Add(new Label { Height = 30 }); nav.Controls.Add(Theme.Label("PREFERENCIAS", 8, Theme.Muted, true));
         nav.Controls.Add(Theme.Button("⚙  Control Xbox", (_, _) => OpenControls()));
-        nav.Controls.Add(Theme.Button("Carpeta de datos", (_, _) => Process.Start(new ProcessStartInfo(library.Root) { UseShellExecute = true })));
+        nav.Controls.Add(Theme.Button("Carpeta de datos", (_, _) => Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + library.Root + "\"") : new ProcessStartInfo(library.Root) { UseShellExecute = true })));
         nav.Controls.Add(Theme.Button("Acerca de", (_, _) => About()));
         Label version = Theme.Label("PC · Versión 0.1\nMotor mGBA\n\nAndroid: siguiente etapa", 9, Theme.Muted);
         version.Margin = new(0, 32, 0, 0);

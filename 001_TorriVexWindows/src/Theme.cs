@@ -12,10 +12,11 @@ internal static class Theme
     public static Label Label(string text, float size = 10, Color? color = null, bool bold = false) => new()
     {
         Text = text,
+        // The font goes first: Mono sizes an AutoSize label with the font it has at that moment.
+        Font = new Font("Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular),
         AutoSize = true,
         ForeColor = color ?? Text,
         BackColor = Color.Transparent,
-        Font = new Font("Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular),
         Margin = new Padding(0, 0, 0, 10),
     };
 
