@@ -1,8 +1,8 @@
 /*
  * Stand-in for the Windows audio device (winmm.dll), which this machine does not have. It exports
- * only the functions WaveAudio calls. A header written to the device is played at once: it goes
- * through "in queue" to "done" as on Windows, so the program's buffers are reused. When
- * TORRIVEX_AUDIO_OUT names a file, the PCM bytes of every write are appended to it.
+ * only the functions WaveAudio calls. A header written to the device is played at once, so it is
+ * "done" and out of the queue on return, as Windows leaves it, and the program's buffers are
+ * reused. When TORRIVEX_AUDIO_OUT names a file, the PCM bytes of every write are appended to it.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -41,7 +41,6 @@ uint32_t waveOutWrite(Device *handle, Header *header, uint32_t size)
 {
     if (!handle) return INVALID_HANDLE;
     if (!(header->flags & PREPARED)) return UNPREPARED;
-    header->flags = (header->flags | IN_QUEUE) & ~DONE;
     if (handle->out) { fwrite(header->data, 1, header->length, handle->out); fflush(handle->out); }
     header->flags = (header->flags | DONE) & ~IN_QUEUE;
     return 0;

@@ -8,11 +8,12 @@ public class LibraryTests
         var library = Demo.NewLibrary();
         foreach (var folder in new[] { "roms", "saves", "states", "cheats", "system", "screenshots" })
             Assert.True(Directory.Exists(Path.Combine(library.Root, folder)));
-        var game = library.Import(Demo.Rom(library, "Otra Aventura", "KOAE"));
+        var rom = Demo.Rom(library, "Otra Aventura", "KOAE");
+        var game = library.Import(rom);
         Assert.Equal(Path.Combine(library.Root, "roms", game.Id + ".gba"), game.File);
-        Assert.Equal(File.ReadAllBytes(Demo.Rom(library, "Otra Aventura", "KOAE")), File.ReadAllBytes(game.File));
+        Assert.Equal(File.ReadAllBytes(rom), File.ReadAllBytes(game.File));
         Assert.Equal(("Otra Aventura", "KOAE", (int)DemoRom.Create()[0xBC]), (game.Name, game.Code, game.Revision));
-        Assert.Same(game, library.Import(Demo.Rom(library, "Otra Aventura", "KOAE")));
+        Assert.Same(game, library.Import(rom));
         Assert.Equal(game.Id, Assert.Single(new Library(library.Root).Games).Id);
     }
 
