@@ -245,11 +245,12 @@ public sealed class Emulator : IDisposable
                 romHandle.Free(); rom = null;
                 throw new InvalidDataException("mGBA no pudo abrir este juego.");
             }
-            loaded = true; Game = game;
             Retro.retro_get_system_av_info(out var av);
             Fps = av.Timing.Fps; SampleRate = (int)av.Timing.SampleRate;
             if (File.Exists(library.SavePath(game)))
-                ImportSave(File.ReadAllBytes(library.SavePath(game)));
+                try { ImportSave(File.ReadAllBytes(library.SavePath(game)), true); }
+                catch { Retro.retro_unload_game(); romHandle.Free(); rom = null; throw; }
+            loaded = true; Game = game;
         }
     }
     public void Start()
@@ -305,15 +306,15 @@ public sealed class Emulator : IDisposable
             AtomicFile.Write(library.SavePath(Game), bytes);
         }
     }
-    public void ImportSave(byte[] bytes)
+    public void ImportSave(byte[] bytes, bool atStart = false)
     {
         lock (gate)
         {
             var size = checked((int)Retro.retro_get_memory_size(0));
             var data = Retro.retro_get_memory_data(0);
-            if (data == IntPtr.Zero || size != bytes.Length)
+            if (data == IntPtr.Zero || (atStart ? bytes.Length > size : size != bytes.Length))
                 throw new InvalidDataException($"La partida tiene {bytes.Length} bytes; este juego espera {size}.");
-            Marshal.Copy(bytes, 0, data, size);
+            Marshal.Copy(bytes, 0, data, bytes.Length);
         }
     }
     public void SaveState(int slot)

@@ -5,10 +5,14 @@ static class Demo
 {
     public static Library NewLibrary() => new(Path.Combine(Path.GetTempPath(), "torrivex-" + Guid.NewGuid().ToString("N")));
 
-    public static string Rom(Library library, string name = "TorriVex - Demo", string code = "KZBE", int size = 0)
+    /// <param name="sram">Boot first through 0x14000: write 0x5A to the first two bytes of cartridge SRAM, then go on to the demo at 0xC0.</param>
+    public static string Rom(Library library, string name = "TorriVex - Demo", string code = "KZBE", int size = 0, bool sram = false)
     {
         var rom = DemoRom.Create();
         System.Text.Encoding.ASCII.GetBytes(code).CopyTo(rom, 0xAC);
+        if (sram)
+            foreach (var (at, instruction) in new[] { (0, 0xEA004FFEu), (0x14000, 0xE3A0040Eu), (0x14004, 0xE3A0105Au), (0x14008, 0xE5C01000u), (0x1400C, 0xE5C01001u), (0x14010, 0xEAFFB02Au) })
+                BitConverter.GetBytes(instruction).CopyTo(rom, at);
         if (size > 0) Array.Resize(ref rom, size);
         var path = Path.Combine(library.Root, name + ".gba");
         File.WriteAllBytes(path, rom);

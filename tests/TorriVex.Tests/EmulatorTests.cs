@@ -50,9 +50,25 @@ public class EmulatorTests
         Assert.Equal(battery, File.ReadAllBytes(library.SavePath(game)));
         Assert.True(File.Exists(library.StatePath(game, 0)));
         File.WriteAllBytes(library.SavePath(game), Enumerable.Repeat((byte)0xA5, 128 * 1024).ToArray());
-        using var reopened = Demo.Run(library, game, 1);
-        reopened.SaveBattery();
+        using (var reopened = Demo.Run(library, game, 1)) reopened.SaveBattery();
         Assert.All(File.ReadAllBytes(library.SavePath(game)), b => Assert.Equal(0xA5, b));
+
+        var sram = library.Import(Demo.Rom(library, "Guarda en SRAM", "KSRE", sram: true));
+        Demo.Run(library, sram).Dispose();
+        var closed = File.ReadAllBytes(library.SavePath(sram));
+        Assert.Equal((32 * 1024, 0x5A, 0x5A, 0xFF), (closed.Length, closed[0], closed[1], closed[2]));
+        var own = Enumerable.Range(0, 32 * 1024).Select(i => (byte)(i < 2 ? 0x5A : i * 7)).ToArray();
+        File.WriteAllBytes(library.SavePath(sram), own);
+        using (var played = Demo.Run(library, sram)) played.SaveBattery();
+        Assert.Equal(own, File.ReadAllBytes(library.SavePath(sram)));
+        var larger = new byte[128 * 1024 + 1];
+        File.WriteAllBytes(library.SavePath(sram), larger);
+        var slot0 = File.ReadAllBytes(library.StatePath(sram, 0));
+        var refused = new Emulator(library);
+        Assert.Equal("La partida tiene 131073 bytes; este juego espera 131072.", Assert.Throws<InvalidDataException>(() => refused.Load(sram)).Message);
+        refused.Dispose();
+        Assert.Equal(larger, File.ReadAllBytes(library.SavePath(sram)));
+        Assert.Equal(slot0, File.ReadAllBytes(library.StatePath(sram, 0)));
     }
 
     [Fact]
