@@ -50,7 +50,8 @@ internal sealed class GameScreen : Control
         {
             using var brush = new LinearGradientBrush(ClientRectangle, Color.FromArgb(16, 36, 48), BackColor, 50f);
             e.Graphics.FillRectangle(brush, ClientRectangle);
-            TextRenderer.DrawText(e.Graphics, "TORRIVEX", new Font("Segoe UI", 32, FontStyle.Bold), new Rectangle(0, Height / 2 - 65, Width, 60), Theme.Accent, TextFormatFlags.HorizontalCenter);
+            using var title = new Font("Segoe UI", 32, FontStyle.Bold);
+            TextRenderer.DrawText(e.Graphics, "TORRIVEX", title, new Rectangle(0, Height / 2 - 65, Width, 60), Theme.Accent, TextFormatFlags.HorizontalCenter);
             TextRenderer.DrawText(e.Graphics, "Tu próxima partida empieza aquí", Font, new Rectangle(0, Height / 2 + 4, Width, 35), Theme.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.Top);
             return;
         }
@@ -70,7 +71,8 @@ internal sealed class GameScreen : Control
         {
             using var brush = new SolidBrush(Color.FromArgb(140, 5, 9, 16));
             e.Graphics.FillRectangle(brush, target);
-            TextRenderer.DrawText(e.Graphics, "EN PAUSA", new Font("Segoe UI", 18, FontStyle.Bold), target, Theme.Text, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            using var label = new Font("Segoe UI", 18, FontStyle.Bold);
+            TextRenderer.DrawText(e.Graphics, "EN PAUSA", label, target, Theme.Text, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
     }
     protected override void Dispose(bool disposing) { if (disposing) bitmap?.Dispose(); base.Dispose(disposing); }

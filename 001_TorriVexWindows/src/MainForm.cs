@@ -193,7 +193,7 @@ sealed class MainForm : Form
         try { audio = new WaveAudio(loaded.SampleRate) { Muted = settings.Muted }; loaded.AudioReady = audio.Push; } catch (Exception ex) { Notify("El juego puede continuar sin sonido: " + ex.Message); }
         loaded.ReadInput = () => (ushort)(keyboard | xbox.Mask(xbox.Poll()));
         game.LastPlayed = DateTime.Now; sessionStarted = DateTime.Now; library.Save(); Text = game.Name + " · TorriVex"; gameTitle.Text = game.Name; turbo = false; screen.ResetFrame(); ShowPlay(); loaded.Start();
-        Notify($"{loaded.Version} · {game.Code} Rev. {game.Revision} · guardado automático cada 10 s");
+        if (audio is not null) Notify($"{loaded.Version} · {game.Code} Rev. {game.Revision} · guardado automático cada 10 s");
         if (settings.AutoCheats) _ = RefreshCheatsQuietly(game);
     }
     async Task RefreshCheatsQuietly(GameEntry game) { try { await catalog.RefreshAsync(); var sources = catalog.Find(catalog.SearchName(game)); if (sources.Length == 1) await catalog.LoadAsync(sources[0]); } catch { } }

@@ -264,9 +264,9 @@ public sealed class Emulator : IDisposable
     {
         var clock = Stopwatch.StartNew();
         double ideal = clock.Elapsed.TotalSeconds, nextSave = ideal;
-        try
+        while (!stop)
         {
-            while (!stop)
+            try
             {
                 if (paused) { Thread.Sleep(8); ideal = clock.Elapsed.TotalSeconds; continue; }
                 Step();
@@ -280,8 +280,8 @@ public sealed class Emulator : IDisposable
                     else Thread.SpinWait(80);
                 }
             }
+            catch (Exception exception) { paused = true; Error?.Invoke(exception.Message); }
         }
-        catch (Exception exception) { paused = true; Error?.Invoke(exception.Message); }
     }
     public void Step()
     {

@@ -64,11 +64,29 @@ public class EmulatorTests
         var larger = new byte[128 * 1024 + 1];
         File.WriteAllBytes(library.SavePath(sram), larger);
         var slot0 = File.ReadAllBytes(library.StatePath(sram, 0));
-        var refused = new Emulator(library);
+        using var refused = new Emulator(library);
         Assert.Equal("La partida tiene 131073 bytes; este juego espera 131072.", Assert.Throws<InvalidDataException>(() => refused.Load(sram)).Message);
-        refused.Dispose();
         Assert.Equal(larger, File.ReadAllBytes(library.SavePath(sram)));
         Assert.Equal(slot0, File.ReadAllBytes(library.StatePath(sram, 0)));
+        File.WriteAllBytes(library.SavePath(sram), own);
+        refused.Load(sram);
+    }
+
+    [Fact]
+    public void A_failed_battery_save_pauses_the_game_until_it_is_resumed()
+    {
+        var library = Demo.NewLibrary();
+        using var emulator = Demo.Run(library, library.Import(Demo.Rom(library)), 1);
+        var save = library.SavePath(emulator.Game!);
+        var errors = new List<string>();
+        emulator.Error += errors.Add;
+        Directory.CreateDirectory(save);
+        emulator.Start();
+        Assert.True(SpinWait.SpinUntil(() => errors.Count > 0, 20000));
+        Assert.True(emulator.Paused);
+        Directory.Delete(save);
+        emulator.Paused = false;
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(save), 5000));
     }
 
     [Fact]
