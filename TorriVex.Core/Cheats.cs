@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
 

@@ -30,7 +30,7 @@ public static class DemoRom
         Branch(frame, 0xEA000000);
         foreach (var pending in literals)
         {
-            int disp = ((instructions.Count - pending.at - 2) * 4);
+            int disp = (instructions.Count - pending.at - 2) * 4;
             instructions[pending.at] = 0xE59F0000 | ((uint)pending.reg << 12) | (uint)disp;
             Ins(pending.value);
         }

@@ -152,7 +152,7 @@ sealed class ControlsForm : Form
             row.Width = 540;
             var label = Theme.Label("GBA " + name, 11); label.AutoSize = false; label.Width = 160; row.Controls.Add(label);
             var combo = Theme.Combo(260);
-            combo.Items.AddRange([.. buttons.Select(b => (object)b.Name)]);
+            combo.Items.AddRange([.. buttons.Select(b => b.Name)]);
             // A missing setting gives 0, and an unmatched mask makes FindIndex return -1. Both
             // fall back to index 0 ("A"). A stored 1 << 13 (8192) selects index 1, "B".
             combo.SelectedIndex = Math.Max(0, Array.FindIndex(buttons, b => b.Bit == settings.Xbox.GetValueOrDefault(name)));
